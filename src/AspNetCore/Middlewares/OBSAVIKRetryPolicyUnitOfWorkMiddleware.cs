@@ -1,0 +1,71 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Polly;
+using Polly.Retry;
+using Volo.Abp.AspNetCore.Middleware;
+using Volo.Abp.Threading;
+using Volo.Abp.Uow;
+
+namespace OBSAVIK.AspNetCore.Middlewares;
+
+public class OBSAVIKRetryPolicyUnitOfWorkMiddleware : AbpMiddlewareBase
+{
+    private readonly AsyncRetryPolicy _retryPolicy;
+    private readonly IUnitOfWorkManager _unitOfWorkManager;
+    private readonly ICancellationTokenProvider _cancellationTokenProvider;
+    private readonly Volo.Abp.AspNetCore.Uow.AbpAspNetCoreUnitOfWorkOptions _options;
+
+    public OBSAVIKRetryPolicyUnitOfWorkMiddleware(
+        [FromKeyedServices("OBSAVIKUowRetryPolicy")] AsyncRetryPolicy retryPolicy,
+        IUnitOfWorkManager unitOfWorkManager,
+        IOptions<Volo.Abp.AspNetCore.Uow.AbpAspNetCoreUnitOfWorkOptions> options,
+        ICancellationTokenProvider cancellationTokenProvider
+    )
+    {
+        _retryPolicy = retryPolicy;
+        _unitOfWorkManager = unitOfWorkManager;
+        _cancellationTokenProvider = cancellationTokenProvider;
+        _options = options.Value;
+    }
+
+    public override async Task InvokeAsync(HttpContext context, RequestDelegate next)
+    {
+        await _retryPolicy.ExecuteAsync(async () =>
+        {
+            if (await ShouldSkipAsync(context, next) || IsIgnoredUrl(context))
+            {
+                await next(context);
+                return;
+            }
+
+            using var uow = _unitOfWorkManager.Reserve("_AbpActionUnitOfWork");
+            await next(context);
+            await uow.CompleteAsync(
+                _cancellationTokenProvider.Token
+            );
+        });
+    }
+
+    private bool IsIgnoredUrl(HttpContext context)
+    {
+        return context.Request.Path.Value != null &&
+               _options.IgnoredUrls.Any(x => context.Request.Path.Value.StartsWith(x,
+                   System.StringComparison.OrdinalIgnoreCase));
+    }
+
+    protected override async Task<bool> ShouldSkipAsync(HttpContext context, RequestDelegate next)
+    {
+        // Skip for Blazor Server component/render pipeline requests
+        // Blazor endpoints always have RootComponentMetadata
+        var endpoint = context.GetEndpoint();
+        if (endpoint?.Metadata.GetMetadata<Microsoft.AspNetCore.Components.Endpoints.RootComponentMetadata>() != null)
+        {
+            return true;
+        }
+
+        return await base.ShouldSkipAsync(context, next);
+    }
+}

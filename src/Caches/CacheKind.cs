@@ -1,0 +1,10 @@
+using System;
+
+namespace OBSAVIK.Caches;
+
+public enum CacheKind
+{
+    Memory,
+    Distributed,
+    Hybrid
+}

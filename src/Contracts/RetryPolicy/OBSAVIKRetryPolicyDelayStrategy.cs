@@ -1,0 +1,7 @@
+namespace OBSAVIK.Contracts.RetryPolicy;
+
+public enum OBSAVIKRetryPolicyDelayStrategy
+{
+    Fixed,
+    Exponential
+}
