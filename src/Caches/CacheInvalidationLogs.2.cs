@@ -4,12 +4,8 @@ using Microsoft.Extensions.Logging;
 
 namespace OBSAVIK.Caches;
 
-public static partial class CacheInvalidationLogs
+internal static partial class CacheInvalidationLogs
 {
-    [LoggerMessage(EventId = 8001, Level = LogLevel.Information, Message = "Cache invalidation triggered from middleware. Pattern: {Pattern}, Kind: {Kind}")]
-    public static partial void CacheInvalidationMiddlewareTriggered(ILogger logger, string pattern, string? kind);
-    [LoggerMessage(EventId = 8002, Level = LogLevel.Error, Message = "Cache invalidation failed in middleware.")]
-    public static partial void CacheInvalidationMiddlewareError(ILogger logger, Exception ex);
     [LoggerMessage(EventId = 8003, Level = LogLevel.Information, Message = "Cache invalidation triggered by entity type name: {EntityTypeName}, Kind: {Kind}")]
     public static partial void CacheInvalidationTriggeredByEntityName(ILogger logger, string entityTypeName, string? kind);
     [LoggerMessage(EventId = 8004, Level = LogLevel.Information, Message = "Triggering final pattern invalidation. Pattern: {Pattern}")]

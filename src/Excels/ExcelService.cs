@@ -21,6 +21,7 @@ using System.Linq;
 using System.Threading;
 using MiniExcelLibs.OpenXml;
 using OBSAVIK.Localizations;
+using OBSAVIK.Helpers;
 
 namespace OBSAVIK.Excels;
 
@@ -40,7 +41,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         {
             throw new BadRequestUserFriendlyException(L.GetStringOrDefault("ImportFromExcel:FileRequired", "Excel file is required for import."));
         }
-        var uploadedFile = await file.ToUploadedStreamContentAsync(cancellationToken);
+        var uploadedFile = file.ToUploadedStreamContent();
         await uploadedFile.ThrowExceptionIfNotValidAsync(
             IServiceProvider,
             ["application/vnd.ms-excel", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"],
