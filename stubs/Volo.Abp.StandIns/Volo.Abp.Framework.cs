@@ -149,7 +149,6 @@ namespace Volo.Abp.Users
 {
     public interface ICurrentUser
     {
-        bool IsAuthenticated { get; }
         Guid? Id { get; }
         string[] Roles { get; }
         Claim? FindClaim(string claimType);
@@ -157,8 +156,6 @@ namespace Volo.Abp.Users
 
     public class CurrentUser(ICurrentPrincipalAccessor principalAccessor) : ICurrentUser, ITransientDependency
     {
-        public bool IsAuthenticated => Id.HasValue;
-
         public Guid? Id => Guid.TryParse((FindClaim(ClaimTypes.NameIdentifier) ?? FindClaim("sub"))?.Value, out var id) ? id : null;
 
         public string[] Roles => principalAccessor.Principal?.Claims
