@@ -1,12 +1,17 @@
 // Stand-in for ABP's Volo.Abp.Identity.EntityFrameworkCore package (not served here): the identity
-// DbContext, its EF Core repositories, and the module that registers them with ASP.NET Core Identity.
+// DbContext, its EF Core repositories, and the module that registers them with ASP.NET Core Identity,
+// with a sign-in manager that, as ABP's does, lets no inactive user sign in.
 // The host registers IdentityDbContext with its own provider (AddDbContext). Not ABP itself.
 
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Volo.Abp.AspNetCore.Mvc;
 using Volo.Abp.Caching;
 using Volo.Abp.Domain.Repositories.EntityFrameworkCore;
@@ -72,6 +77,19 @@ namespace Volo.Abp.Identity.EntityFrameworkCore
     public class EfCoreIdentitySessionRepository(IDbContextProvider<IIdentityDbContext> dbContextProvider)
         : EfCoreRepository<IIdentityDbContext, IdentitySession, Guid>(dbContextProvider), IIdentitySessionRepository;
 
+    public class AbpSignInManager(
+        UserManager<IdentityUser> userManager,
+        IHttpContextAccessor contextAccessor,
+        IUserClaimsPrincipalFactory<IdentityUser> claimsFactory,
+        IOptions<IdentityOptions> optionsAccessor,
+        ILogger<SignInManager<IdentityUser>> logger,
+        IAuthenticationSchemeProvider schemes,
+        IUserConfirmation<IdentityUser> confirmation)
+        : SignInManager<IdentityUser>(userManager, contextAccessor, claimsFactory, optionsAccessor, logger, schemes, confirmation)
+    {
+        public override async Task<bool> CanSignInAsync(IdentityUser user) => user.IsActive && await base.CanSignInAsync(user);
+    }
+
     [DependsOn(typeof(AbpAspNetCoreMvcModule), typeof(AbpCachingModule))]
     public class AbpIdentityEntityFrameworkCoreModule : AbpModule
     {
@@ -79,7 +97,7 @@ namespace Volo.Abp.Identity.EntityFrameworkCore
         {
             var services = context.Services;
             services.AddAuthentication();
-            services.AddIdentityCore<IdentityUser>().AddSignInManager();
+            services.AddIdentityCore<IdentityUser>().AddSignInManager<AbpSignInManager>();
             services.AddScoped<IdentityUserStore>();
             services.AddScoped<IUserStore<IdentityUser>>(provider => provider.GetRequiredService<IdentityUserStore>());
             services.AddScoped<IdentityUserManager>();

@@ -47,7 +47,7 @@ public class PasswordGrantTests
     {
         using var application = await TestApplication.CreateAsync();
         using var scope = application.ServiceProvider.CreateScope();
-        await CreateUserAsync(scope.ServiceProvider, Guid.NewGuid());
+        var user = await CreateUserAsync(scope.ServiceProvider, Guid.NewGuid());
 
         async Task<string?> ErrorAsync(string? username, string? password) =>
             Assert.IsType<ForbidResult>(await RequestTokenAsync(scope.ServiceProvider, username, password))
@@ -57,6 +57,9 @@ public class PasswordGrantTests
         Assert.Equal(OpenIddictConstants.Errors.InvalidRequest, await ErrorAsync("ada", null));
         Assert.Equal(OpenIddictConstants.Errors.InvalidGrant, await ErrorAsync("bob", "Passw0rd!"));
         Assert.Equal(OpenIddictConstants.Errors.InvalidGrant, await ErrorAsync("ada", "wrong"));
+        user.SetIsActive(false);
+        await scope.ServiceProvider.GetRequiredService<IdentityUserManager>().UpdateAsync(user);
+        Assert.Equal(OpenIddictConstants.Errors.InvalidGrant, await ErrorAsync("ada", "Passw0rd!"));
         using var later = application.ServiceProvider.CreateScope();
         Assert.Equal(1, (await later.ServiceProvider.GetRequiredService<IdentityUserManager>().FindByNameAsync("ada"))!.AccessFailedCount);
     }
