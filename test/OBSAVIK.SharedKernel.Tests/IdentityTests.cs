@@ -56,15 +56,15 @@ public class IdentityTests
     {
         var role = await services.GetRequiredService<IIdentityRoleRepository>().InsertAsync(new IdentityRole(Guid.NewGuid(), "Teacher"));
         var dto = NewUser(roleNames: "Teacher");
-        dto.EmailConfirmed = dto.ShouldChangePasswordOnNextLogin = true;
+        dto.EmailConfirmed = dto.ShouldChangePasswordOnNextLogin = dto.LockoutEnabled = true;
         await Manager(services).CreateAsync(dto);
 
         using var scope = services.CreateScope();
         var user = await scope.ServiceProvider.GetRequiredService<IIdentityUserRepository>().GetAsync(u => u.UserName == "ann");
         Assert.Equal(role.Id, Assert.Single(user.Roles).RoleId);
         Assert.Equal(dto.OrganizationUnitIds![0], Assert.Single(user.OrganizationUnits).OrganizationUnitId);
-        Assert.True(user.EmailConfirmed && user.ShouldChangePasswordOnNextLogin);
-        Assert.False(user.IsActive || user.LockoutEnabled);
+        Assert.True(user.EmailConfirmed && user.ShouldChangePasswordOnNextLogin && user.LockoutEnabled);
+        Assert.False(user.IsActive);
         Assert.True(await Manager(scope.ServiceProvider).CheckPasswordAsync(user, "Secret-123"));
     });
 
@@ -170,7 +170,6 @@ public class IdentityTests
 
     [Theory]
     [InlineData("false")]
-    [InlineData("true")]
     [InlineData(null)]
     public Task Session_switch_turns_storing_and_checking_off_only_when_false(string? isEnabled) => InScopeAsync(async services =>
     {

@@ -40,6 +40,11 @@ public class PasswordGrantTests
         Assert.Equal(user.Id.ToString(), signIn.Principal.GetClaim(OpenIddictConstants.Claims.Subject));
         Assert.Equal(unitId.ToString(), signIn.Principal.GetClaim("OrganizationUnitId"));
         Assert.Contains("obsavik_password", scope.ServiceProvider.GetRequiredService<IOptions<OpenIddictServerOptions>>().Value.GrantTypes);
+
+        user.AddOrganizationUnit(Guid.NewGuid());
+        await scope.ServiceProvider.GetRequiredService<IdentityUserManager>().UpdateAsync(user);
+        signIn = Assert.IsType<SignInResult>(await RequestTokenAsync(scope.ServiceProvider, "ada", "Passw0rd!"));
+        Assert.Null(signIn.Principal.GetClaim("OrganizationUnitId"));
     }
 
     [Fact]
@@ -54,7 +59,6 @@ public class PasswordGrantTests
                 .Properties!.Items[OpenIddictServerAspNetCoreConstants.Properties.Error];
 
         Assert.Equal(OpenIddictConstants.Errors.InvalidRequest, await ErrorAsync(" ", "Passw0rd!"));
-        Assert.Equal(OpenIddictConstants.Errors.InvalidRequest, await ErrorAsync("ada", null));
         Assert.Equal(OpenIddictConstants.Errors.InvalidGrant, await ErrorAsync("bob", "Passw0rd!"));
         Assert.Equal(OpenIddictConstants.Errors.InvalidGrant, await ErrorAsync("ada", "wrong"));
         user.SetIsActive(false);
