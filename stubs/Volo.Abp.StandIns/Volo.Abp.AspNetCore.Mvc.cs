@@ -20,11 +20,10 @@ using Volo.Abp.Modularity;
 
 namespace Volo.Abp.Http
 {
-    public class RemoteServiceErrorInfo(string? message = null, string? details = null)
+    public class RemoteServiceErrorInfo(string? message = null)
     {
         public string? Code { get; set; }
         public string? Message { get; set; } = message;
-        public string? Details { get; set; } = details;
     }
 }
 
@@ -50,7 +49,7 @@ namespace Volo.Abp.AspNetCore.ExceptionHandling
     }
 
     /// <summary>
-    /// With details, the exception's own message, code and (optionally) stack trace; without, the
+    /// With details, the exception's own message and code; without, the
     /// message of a user-friendly or HTTP-coded exception, and a generic one for anything else.
     /// </summary>
     public class DefaultExceptionToErrorInfoConverter(
@@ -73,7 +72,7 @@ namespace Volo.Abp.AspNetCore.ExceptionHandling
 
         protected virtual RemoteServiceErrorInfo CreateDetailedErrorInfoFromException(Exception exception, bool sendStackTraceToClients)
         {
-            return new RemoteServiceErrorInfo(exception.Message, sendStackTraceToClients ? exception.ToString() : null)
+            return new RemoteServiceErrorInfo(exception.Message)
             {
                 Code = (exception as IHasErrorCode)?.Code
             };

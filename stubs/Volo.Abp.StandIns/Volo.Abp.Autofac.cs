@@ -1,7 +1,7 @@
 // Stand-in for ABP's Volo.Abp.Autofac and Volo.Abp.Castle.Core packages (not served here): a service
 // provider factory that runs the OnRegistered actions and wraps each interface service that collected
 // ABP interceptors in a Castle DynamicProxy. Hosts turn it on with UseAutofac(), as ABP hosts do; it
-// uses Microsoft's container, not Autofac.
+// uses Microsoft's container, not Autofac. Plain code, not ABP itself.
 
 using Castle.DynamicProxy;
 using Microsoft.Extensions.DependencyInjection;

@@ -19,11 +19,6 @@ namespace Volo.Abp.BackgroundJobs
 {
     public enum BackgroundJobPriority
     {
-        Low,
-        BelowNormal,
-        Normal,
-        AboveNormal,
-        High
     }
 }
 

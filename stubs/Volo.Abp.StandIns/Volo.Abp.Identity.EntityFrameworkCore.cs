@@ -24,17 +24,11 @@ namespace Volo.Abp.Identity.EntityFrameworkCore
     public interface IIdentityDbContext : IEfCoreDbContext
     {
         DbSet<IdentityUser> Users { get; }
-        DbSet<IdentityRole> Roles { get; }
-        DbSet<OrganizationUnit> OrganizationUnits { get; }
-        DbSet<IdentitySession> Sessions { get; }
     }
 
     public class IdentityDbContext(DbContextOptions<IdentityDbContext> options) : DbContext(options), IIdentityDbContext
     {
         public DbSet<IdentityUser> Users => Set<IdentityUser>();
-        public DbSet<IdentityRole> Roles => Set<IdentityRole>();
-        public DbSet<OrganizationUnit> OrganizationUnits => Set<OrganizationUnit>();
-        public DbSet<IdentitySession> Sessions => Set<IdentitySession>();
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
