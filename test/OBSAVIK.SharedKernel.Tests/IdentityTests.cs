@@ -142,8 +142,7 @@ public class IdentityTests
         Assert.Equal(["Sport", "Art"], first.Select(u => u.DisplayName));
         input.SkipCount = 2;
         var (_, second) = await repo.GetFilteredListAsync(input);
-        Assert.Contains(second, u => u.DisplayName == "Music");
-        Assert.DoesNotContain(second, u => u.DisplayName == "Sport");
+        Assert.Equal(["Grade", "Music"], second.Select(u => u.DisplayName));
         var (filteredTotal, filtered) = await repo.GetFilteredListAsync(new GetFilteredOrganizationUnitInput { ParentId = input.ParentId, Filter = "S" });
         Assert.Equal(2, filteredTotal);
         Assert.Equal(["Music", "Sport"], filtered.Select(u => u.DisplayName));

@@ -72,8 +72,10 @@ public class ExtendedEfCoreOrganizationUnitRepository: EfCoreOrganizationUnitRep
 
         var sortingByIdItem = new List<OrganizationUnit>();
         var maxResultCount = input.MaxResultCount;
+        var skipCount = input.SkipCount;
         // On the first page the pinned unit takes one slot: with MaxResultCount 10, nine units
-        // come from the query and the pinned one is placed first. On later pages it is only
+        // come from the query and the pinned one is placed first. Later pages skip one unit fewer
+        // from the query, so the unit after those nine is not lost, and the pinned one is only
         // excluded, so it is never repeated.
         if (input.SortById != null && input.SortById != Guid.Empty)
         {
@@ -87,6 +89,10 @@ public class ExtendedEfCoreOrganizationUnitRepository: EfCoreOrganizationUnitRep
                 //remove specified item from the list and place at the top
                 maxResultCount--;
             }
+            else
+            {
+                skipCount--;
+            }
             // Excluded on every page so the pinned unit never appears twice in the sorted list.
             queryable = queryable
                 .Where(x => x.Id != input.SortById);
@@ -94,7 +100,7 @@ public class ExtendedEfCoreOrganizationUnitRepository: EfCoreOrganizationUnitRep
 
         queryable = queryable
             .OrderBy(x => x.DisplayName)
-            .Skip(input.SkipCount)
+            .Skip(skipCount)
             .Take(maxResultCount);
 
         var items = await queryable.ToListAsync(GetCancellationToken(cancellationToken));
