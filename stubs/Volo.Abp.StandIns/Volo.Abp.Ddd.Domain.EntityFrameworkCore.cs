@@ -18,6 +18,9 @@ namespace Volo.Abp.Domain.Entities
     {
         TKey Id { get; }
     }
+
+    /// <summary>What a repository's GetAsync throws when no entity matches.</summary>
+    public class EntityNotFoundException(Type entityType) : AbpException($"There is no such an entity: {entityType.Name}");
 }
 
 namespace Volo.Abp.Domain.Repositories
@@ -81,7 +84,8 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
             await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).SingleOrDefaultAsync(cancellationToken);
 
         public virtual async Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default) =>
-            await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).SingleAsync(cancellationToken);
+            await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).SingleOrDefaultAsync(cancellationToken)
+            ?? throw new EntityNotFoundException(typeof(TEntity));
 
         public virtual async Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default) =>
             await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Volo.Abp;
 using Volo.Abp.BlobStoring;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.Identity.EntityFrameworkCore;
@@ -81,7 +82,8 @@ public class BlobAndRepositoryTests
         Assert.Null(await repository.FindAsync(r => r.Name == "none", asNoTracking: true));
         Assert.Equal(EntityState.Unchanged, State(await repository.GetAsync(r => r.Name == "auditor", asNoTracking: false)));
         Assert.Equal(EntityState.Detached, State(await repository.GetAsync(r => r.Name == "auditor", asNoTracking: true)));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.GetAsync(r => r.Name == "none", asNoTracking: true));
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => repository.GetAsync(r => r.Name == "none", asNoTracking: false));
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => repository.GetAsync(r => r.Name == "none", asNoTracking: true));
         Assert.Equal([EntityState.Unchanged, EntityState.Unchanged], (await repository.GetListAsync(r => r.Name.StartsWith('a'), asNoTracking: false)).Select(State));
         Assert.Equal([EntityState.Detached, EntityState.Detached], (await repository.GetListAsync(r => r.Name.StartsWith('a'), asNoTracking: true)).Select(State));
 

@@ -93,12 +93,14 @@ public static class RepositoryHelper
             ? await repository.WithDetailsAsync().WaitAsync(cancellationToken).ConfigureAwait(false)
             : await repository.GetQueryableAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
 
-        // SingleAsync throws both when nothing matches and when several rows match, so callers
-        // need a predicate that matches exactly one record.
+        // SingleOrDefaultAsync throws when several rows match; no match throws the same
+        // EntityNotFoundException as the tracked path, so callers need a predicate that matches
+        // exactly one record.
         return await query
             .AsNoTracking()
             .Where(predicate)
-            .SingleAsync(cancellationToken);
+            .SingleOrDefaultAsync(cancellationToken)
+            ?? throw new EntityNotFoundException(typeof(TEntity));
     }
 
     public static async Task<TResult> GetAsync<TEntity, TResult>(
