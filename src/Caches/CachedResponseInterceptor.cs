@@ -184,9 +184,11 @@ public sealed class CachedResponseInterceptor : AbpInterceptor
     // Determine return type and invoke appropriate handler
     if (TryGetTaskResultType(invocation.Method.ReturnType, out var taskResultType))
     {
-      // The cached Task is handed back without awaiting it here, so the caller awaits the cache
-      // lookup and the underlying method together.
-      invocation.ReturnValue = InvokeCachedTaskResult(taskResultType, invocation, options, cacheKey, cancellationToken);
+      // The cached Task is awaited here and its result handed back, since for a Task method the
+      // adapter takes ReturnValue itself as the method's result.
+      var task = (Task)InvokeCachedTaskResult(taskResultType, invocation, options, cacheKey, cancellationToken);
+      await task;
+      invocation.ReturnValue = task.GetType().GetProperty(nameof(Task<object>.Result))!.GetValue(task);
       return;
     }
 

@@ -76,12 +76,12 @@ namespace Volo.Abp.Autofac
             }));
         }
 
-        /// <summary>An interceptor may hand back the result itself or a task of it.</summary>
+        /// <summary>For a Task method, ReturnValue holds the awaited result, as the interceptor leaves it.</summary>
         protected override async Task<TResult> InterceptAsync<TResult>(IInvocation invocation, IInvocationProceedInfo proceedInfo, Func<IInvocation, IInvocationProceedInfo, Task<TResult>> proceed)
         {
             var methodInvocation = new MethodInvocation(invocation, async () => await proceed(invocation, proceedInfo));
             await interceptor.InterceptAsync(methodInvocation);
-            return methodInvocation.ReturnValue is Task<TResult> task ? await task : (TResult)methodInvocation.ReturnValue!;
+            return (TResult)methodInvocation.ReturnValue!;
         }
 
         private sealed class MethodInvocation(IInvocation invocation, Func<Task<object?>> proceed) : IAbpMethodInvocation
