@@ -43,21 +43,33 @@ public class AspNetCoreTests
             app.Run(async context =>
             {
                 units.Add(context.RequestServices.GetRequiredService<IUnitOfWorkManager>().Current);
+                var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
+                if (context.Request.Path == "/written")
+                {
+                    await context.Response.WriteAsync("partial");
+                    throw new DbUpdateConcurrencyException();
+                }
+
                 if (++attempts == 1)
                 {
                     throw new DbUpdateConcurrencyException();
                 }
 
-                await context.Response.WriteAsync("ok");
+                await context.Response.WriteAsync("ok" + body);
             });
         }, services => services.Configure<AbpAspNetCoreUnitOfWorkOptions>(options => options.IgnoredUrls.Add("/health")));
         var client = app.GetTestClient();
 
-        Assert.Equal("ok", await client.GetStringAsync("/orders"));
+        Assert.Equal("ok 7", await (await client.PostAsync("/orders", new StringContent(" 7"))).Content.ReadAsStringAsync());
         Assert.Equal([false, true], units.Select(unit => unit!.IsCompleted));
 
         units.Clear();
         Assert.Equal("ok", await client.GetStringAsync("/HEALTH/live"));
         Assert.Null(Assert.Single(units));
+
+        // A conflict after the response has started is not run again.
+        units.Clear();
+        await Assert.ThrowsAnyAsync<Exception>(() => client.GetStringAsync("/written"));
+        Assert.Single(units);
     }
 }

@@ -1,6 +1,8 @@
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Polly;
@@ -33,20 +35,33 @@ public class OBSAVIKRetryPolicyUnitOfWorkMiddleware : AbpMiddlewareBase
 
     public override async Task InvokeAsync(HttpContext context, RequestDelegate next)
     {
+        // A retry reads the request again, so its body is buffered and rewound for every try.
+        context.Request.EnableBuffering();
+        ExceptionDispatchInfo? conflictAfterResponseStarted = null;
         await _retryPolicy.ExecuteAsync(async () =>
         {
-            if (await ShouldSkipAsync(context, next) || IsIgnoredUrl(context))
+            context.Request.Body.Position = 0;
+            try
             {
-                await next(context);
-                return;
-            }
+                if (await ShouldSkipAsync(context, next) || IsIgnoredUrl(context))
+                {
+                    await next(context);
+                    return;
+                }
 
-            using var uow = _unitOfWorkManager.Reserve("_AbpActionUnitOfWork");
-            await next(context);
-            await uow.CompleteAsync(
-                _cancellationTokenProvider.Token
-            );
+                using var uow = _unitOfWorkManager.Reserve("_AbpActionUnitOfWork");
+                await next(context);
+                await uow.CompleteAsync(
+                    _cancellationTokenProvider.Token
+                );
+            }
+            // A response that has started cannot be written again, so that conflict is not retried.
+            catch (DbUpdateConcurrencyException ex) when (context.Response.HasStarted)
+            {
+                conflictAfterResponseStarted = ExceptionDispatchInfo.Capture(ex);
+            }
         });
+        conflictAfterResponseStarted?.Throw();
     }
 
     private bool IsIgnoredUrl(HttpContext context)
