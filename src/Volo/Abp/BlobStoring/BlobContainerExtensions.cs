@@ -178,6 +178,8 @@ public static class BlobContainerExtensions
             if (await RaceWithTimeoutAsync(getTask, timeout) != getTask)
             {
                 await cts.CancelAsync();
+                // A read that still completes after the timeout hands back a stream nobody takes.
+                _ = getTask.ContinueWith(late => late.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
                 sw.Stop();
                 BlobContainerLogs.BlobStorageOperationTimeout(logger, nameof(IBlobContainer.GetAsync), name, sw.ElapsedMilliseconds);
                 throw new OperationCanceledException($"{nameof(IBlobContainer.GetAsync)} timed out after {timeout} for blob '{name}'");
