@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using OBSAVIK.Constants;
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -152,7 +153,7 @@ public sealed class CachedResponseInterceptor : AbpInterceptor
     }
 
     // Early exit: check bypass header
-    if (_httpContextAccessor.HttpContext?.Request.Headers["X-Bypass-Cache"].Count > 0)
+    if (_httpContextAccessor.HttpContext?.Request.Headers[HeaderNames.BypassCache].Count > 0)
     {
       await invocation.ProceedAsync();
       return;
@@ -311,7 +312,7 @@ public sealed class CachedResponseInterceptor : AbpInterceptor
           options.DistributedExpiry,
           shouldStore: null,
           cancellationToken),
-        _ => throw new ArgumentOutOfRangeException(nameof(options.Kind), options.Kind, "Invalid cache kind specified.")
+        _ => throw new ArgumentOutOfRangeException(nameof(options.Kind), options.Kind, ErrorMessages.InvalidCacheKind)
       };
   }
 

@@ -22,6 +22,7 @@ using System.Threading;
 using MiniExcelLibs.OpenXml;
 using OBSAVIK.Localizations;
 using OBSAVIK.Helpers;
+using OBSAVIK.Constants;
 
 namespace OBSAVIK.Excels;
 
@@ -39,12 +40,12 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
     {
         if (file == null)
         {
-            throw new BadRequestUserFriendlyException(L.GetStringOrDefault("ImportFromExcel:FileRequired", "Excel file is required for import."));
+            throw new BadRequestUserFriendlyException(L.GetStringOrDefault(LocalizationKeys.ImportFromExcelFileRequired, "Excel file is required for import."));
         }
         var uploadedFile = file.ToUploadedStreamContent();
         await uploadedFile.ThrowExceptionIfNotValidAsync(
             IServiceProvider,
-            ["application/vnd.ms-excel", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"],
+            [MimeTypes.ExcelLegacy, MimeTypes.ExcelModern],
             cancellationToken);
 
         // The stream is returned unread past validation and later passed to ImportFromExcelAsync,
@@ -124,14 +125,14 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         {
             // No job is queued in this branch. The file is still stored, and the caller gets this
             // placeholder instead of a tracking id.
-            processId = "Not Processable";
+            processId = BackgroundJobConstants.NotProcessable;
             Logger.BackgroundJobsServiceNotRegistered();
         }
 
         return new TExcelImportResponseDto()
         {
             ProcessId = processId,
-            Message = L.GetStringOrDefault($"ImportFromExcel:JobEnqueued", "Excel import job has been enqueued for processing."),
+            Message = L.GetStringOrDefault(LocalizationKeys.ImportFromExcelJobEnqueued, "Excel import job has been enqueued for processing."),
         };
     }
     public virtual Task<IRemoteStreamContent> GetImportTemplateAsync(params IExcelImportDto[] excelImportDtos)
@@ -164,7 +165,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         return new RemoteStreamContent(
            stream,
             $"{name}_ImportTemplate.xlsx",
-            "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+            MimeTypes.ExcelModern,
             default,
             true
         );
@@ -173,7 +174,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
     {
         if (!sheets.Contains(sheetName))
         {
-            throw new BadRequestUserFriendlyException(L["ImportFromExcel:SheetNotFound", sheetName]);
+            throw new BadRequestUserFriendlyException(L[LocalizationKeys.ImportFromExcelSheetNotFound, sheetName]);
         }
 
         // Every sheet check re-reads the same stream from the start, so the position is reset each
@@ -184,7 +185,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         object? firstRow = (await stream.QueryAsync(sheetName: sheetName, startCell: "A1", cancellationToken: cancellationToken)).FirstOrDefault();
         if (firstRow == null)
         {
-            throw new BadRequestUserFriendlyException(L["ImportFromExcel:SheetEmpty", sheetName]);
+            throw new BadRequestUserFriendlyException(L[LocalizationKeys.ImportFromExcelSheetEmpty, sheetName]);
         }
 
         ICollection<object> headerRow = ((IDictionary<string, object?>)firstRow).Values;
@@ -192,7 +193,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         // missing header is reported, because the loop throws on it.
         foreach (var expectedHeader in expectedHeaders.Where(expectedHeader => !headerRow.Any(x => expectedHeader.Equals(x?.ToString()?.Trim(), StringComparison.InvariantCultureIgnoreCase))))
         {
-            throw new BadRequestUserFriendlyException(L["ImportFromExcel:HeaderMissing", expectedHeader, sheetName]);
+            throw new BadRequestUserFriendlyException(L[LocalizationKeys.ImportFromExcelHeaderMissing, expectedHeader, sheetName]);
         }
     }
 }

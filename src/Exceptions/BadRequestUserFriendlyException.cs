@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Volo.Abp;
 using Volo.Abp.ExceptionHandling;
 
@@ -8,5 +9,5 @@ namespace OBSAVIK.Exceptions;
 /// </summary>
 public class BadRequestUserFriendlyException(string message) : UserFriendlyException(message), IHasHttpStatusCode
 {
-    public int HttpStatusCode => 400;
+    public int HttpStatusCode => StatusCodes.Status400BadRequest;
 }

@@ -21,7 +21,7 @@ public class OBSAVIKRetryPolicyUnitOfWorkMiddleware : AbpMiddlewareBase
     private readonly Volo.Abp.AspNetCore.Uow.AbpAspNetCoreUnitOfWorkOptions _options;
 
     public OBSAVIKRetryPolicyUnitOfWorkMiddleware(
-        [FromKeyedServices("OBSAVIKUowRetryPolicy")] AsyncRetryPolicy retryPolicy,
+        [FromKeyedServices(OBSAVIKSharedKernelModule.UowRetryPolicyKey)] AsyncRetryPolicy retryPolicy,
         IUnitOfWorkManager unitOfWorkManager,
         IOptions<Volo.Abp.AspNetCore.Uow.AbpAspNetCoreUnitOfWorkOptions> options,
         ICancellationTokenProvider cancellationTokenProvider

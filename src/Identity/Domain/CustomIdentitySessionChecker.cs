@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
+using OBSAVIK.Constants;
 using Volo.Abp.AspNetCore.WebClientInfo;
 using Volo.Abp.Caching;
 using Volo.Abp.Identity;
@@ -38,7 +39,7 @@ public class CustomIdentitySessionChecker(
     /// changes need a new instance.
     /// </summary>
     public bool Disabled => _disabled ??= !_configuration
-        .GetValue<bool>("IdentitySessionCheck:IsEnabled", true);
+        .GetValue<bool>(ConfigurationKeys.IdentitySessionCheckIsEnabled, true);
 
     public override async Task<bool> IsValidateAsync(
         string sessionId)

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using OBSAVIK.Constants;
 using OBSAVIK.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -41,7 +42,7 @@ public class CustomIdentitySessionManager(
     /// Defaults to enabled when the key is missing; the value is cached on first read per instance.
     /// </summary>
     public bool Enabled => _enabled ??= _configuration
-        .GetValue<bool>("IdentitySessionCheck:IsEnabled", true);
+        .GetValue<bool>(ConfigurationKeys.IdentitySessionCheckIsEnabled, true);
 
     public override async Task<IdentitySession> CreateAsync(
         string sessionId,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using OBSAVIK.Constants;
 using OBSAVIK.Contracts.Identity;
 using Asp.Versioning;
 using Microsoft.AspNetCore.Mvc;
@@ -17,8 +18,8 @@ namespace OBSAVIK.Identity.HttpApi;
 /// </summary>
 [RemoteService(IsEnabled = true)]
 [Area("app")]
-[ControllerName("organization-unit-extended")]
-[Route("api/identity/organization-unit")]
+[ControllerName(ApiRouteConstants.OrganizationUnitExtendedGroupName)]
+[Route(ApiRouteConstants.OrganizationUnitBase)]
 public abstract class OrganizationUnitControllerExtended<TGetFilteredOrganizationUnitInput> : AbpControllerBase where TGetFilteredOrganizationUnitInput : GetFilteredOrganizationUnitInput
 {
     private readonly ICustomOrganizationUnitAppService _customOrganizationUnitAppService;
@@ -29,7 +30,7 @@ public abstract class OrganizationUnitControllerExtended<TGetFilteredOrganizatio
     }
 
     [HttpGet]
-    [Route("direct-children")]
+    [Route(ApiRouteConstants.OrganizationUnitDirectChildren)]
     public virtual async Task<PagedResultDto<OrganizationUnitWithDetailsDto>> GetDirectChildren()
     {
         // RequestAborted is passed so the service can stop work once the caller disconnects
@@ -38,14 +39,14 @@ public abstract class OrganizationUnitControllerExtended<TGetFilteredOrganizatio
     }
 
     [HttpGet]
-    [Route("assignable-units")]
+    [Route(ApiRouteConstants.OrganizationUnitAssignableUnits)]
     public virtual async Task<List<OrganizationUnitWithDetailsDto>> GetAssignableUnitsAsync()
     {
         return await _customOrganizationUnitAppService.GetAssignableOrgUnitsByCurrentUser(HttpContext.RequestAborted);
     }
 
     [HttpGet]
-    [Route("filtered")]
+    [Route(ApiRouteConstants.OrganizationUnitFiltered)]
     public virtual async Task<PagedResultDto<OrganizationUnitWithDetailsDto>> GetFiltered(TGetFilteredOrganizationUnitInput input)
     {
         // The input is bound from the query string, since this is a GET.

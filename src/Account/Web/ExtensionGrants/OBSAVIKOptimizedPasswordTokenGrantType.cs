@@ -38,7 +38,7 @@ public class OBSAVIKOptimizedPasswordTokenGrantType : AbstractTokenExtensionGran
         {
             return UserSigninResult.InvalidRequestResult(
                 OpenIddictConstants.Errors.InvalidRequest,
-                "Username and password are required.");
+                ErrorMessages.UsernamePasswordRequired);
         }
 
         var userManager = context.HttpContext.RequestServices.GetRequiredService<IdentityUserManager>();
