@@ -202,7 +202,7 @@ public sealed class CachedResponseInterceptor : AbpInterceptor
     // Any other return type is treated as a plain value: the method runs once, its value goes
     // through the same get-or-store path, and the boxed object becomes the return value.
     var result = await InvokeCachedSynchronousResult(invocation.Method.ReturnType, invocation, options, cacheKey, cancellationToken);
-    invocation.ReturnValue = result ?? null;
+    invocation.ReturnValue = result;
   }
 
   private object InvokeCachedTaskResult(Type resultType, IAbpMethodInvocation invocation, CacheResponseAttribute options, string cacheKey, CancellationToken cancellationToken)

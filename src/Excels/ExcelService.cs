@@ -14,7 +14,6 @@ using Volo.Abp.BlobStoring;
 using Volo.Abp.Users;
 using System.Threading.Tasks;
 using OBSAVIK.Contracts.Excels;
-using System.Reflection;
 using OBSAVIK.Logging;
 using OBSAVIK.Contracts.BackgroundJobs;
 using System.Linq;
@@ -109,7 +108,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         {
             FileId = fileId,
         };
-        ((BackgroundJobArgs)jobArgs).UserId = currentUser.Id ?? Guid.Empty;
+        jobArgs.UserId = currentUser.Id ?? Guid.Empty;
         jobArgs.Role = currentUser.Roles.Length > 0 ? currentUser.Roles.First() : string.Empty;
         // The callback runs after FileId, UserId and Role are set, so it can override any of them.
         jobArgsAction?.Invoke(jobArgs);
@@ -118,8 +117,8 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         {
             var response = await IServiceProvider.GetRequiredService<IAAUBackgroundJobsService>().ExecuteAbpAsync(
             jobArgs).WaitAsync(cancellationToken).ConfigureAwait(false);
-            // processId is assigned inside the log call's argument list.
-            Logger.ExcelImportJobEnqueued(typeof(TExcelImportJobArgs).Name, processId = response.ProcessId);
+            processId = response.ProcessId;
+            Logger.ExcelImportJobEnqueued(typeof(TExcelImportJobArgs).Name, processId);
         }
         else
         {
@@ -161,7 +160,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
 
         // The file name comes from the first dto's type, so an empty array throws here. For
         // example, "OrderImportDto" becomes "Order_ImportTemplate.xlsx".
-        var name = excelImportDtos[0].GetType().GetTypeInfo().Name.Replace("ImportDto", "");
+        var name = excelImportDtos[0].GetType().Name.Replace("ImportDto", "");
         return new RemoteStreamContent(
            stream,
             $"{name}_ImportTemplate.xlsx",

@@ -179,7 +179,7 @@ public class ExtendedIdentityUserManager : IdentityUserManager
             // Except compares as sets, so duplicate role names count once and an empty roleNames
             // always passes. A single name missing from the assignable list rejects the whole
             // request.
-            if (roleNames.Except(assignableRoles.Select(x => x)).Any())
+            if (roleNames.Except(assignableRoles).Any())
                 throw new BadRequestUserFriendlyException("You are not allowed to assign these roles to this user");
 
         }
