@@ -27,7 +27,7 @@ namespace OBSAVIK.Excels;
 
 public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProvider, IStringLocalizer localizer, ILogger<ExcelService<TAttachmentFileContainer>> logger) : IExcelService where TAttachmentFileContainer : class
 {
-    private readonly IServiceProvider IServiceProvider = serviceProvider;
+    private readonly IServiceProvider ServiceProvider = serviceProvider;
     private readonly IStringLocalizer L = localizer;
     private readonly ILogger<ExcelService<TAttachmentFileContainer>> Logger = logger;
 
@@ -43,7 +43,7 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         }
         var uploadedFile = file.ToUploadedStreamContent();
         await uploadedFile.ThrowExceptionIfNotValidAsync(
-            IServiceProvider,
+            ServiceProvider,
             [MimeTypes.ExcelLegacy, MimeTypes.ExcelModern],
             cancellationToken);
 
@@ -89,19 +89,19 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
     {
         // The blob name is this id in "N" form (32 hex digits, no hyphens), and the job receives
         // the same Guid in FileId.
-        var fileId = IServiceProvider.GetRequiredService<IGuidGenerator>().Create();
+        var fileId = ServiceProvider.GetRequiredService<IGuidGenerator>().Create();
 
         // The validation pass leaves the stream at an arbitrary position, so it is rewound before
         // copying. Otherwise the stored blob would lose its start or be empty.
         stream.Position = 0;
-        using var stream2 = new MemoryStream();
-        await stream.CopyToAsync(stream2, cancellationToken);
-        stream2.Position = 0;
+        using var blobStream = new MemoryStream();
+        await stream.CopyToAsync(blobStream, cancellationToken);
+        blobStream.Position = 0;
 
-        await IServiceProvider.GetRequiredService<IBlobContainer<TAttachmentFileContainer>>()
-            .SaveAsync(fileId.ToString("N"), stream2, cancellationToken: cancellationToken);
+        await ServiceProvider.GetRequiredService<IBlobContainer<TAttachmentFileContainer>>()
+            .SaveAsync(fileId.ToString("N"), blobStream, cancellationToken: cancellationToken);
 
-        var currentUser = IServiceProvider.GetRequiredService<ICurrentUser>();
+        var currentUser = ServiceProvider.GetRequiredService<ICurrentUser>();
         // An anonymous caller yields Guid.Empty as UserId. A user with no roles yields an empty
         // Role.
         var jobArgs = new TExcelImportJobArgs()
@@ -113,9 +113,9 @@ public class ExcelService<TAttachmentFileContainer>(IServiceProvider serviceProv
         // The callback runs after FileId, UserId and Role are set, so it can override any of them.
         jobArgsAction?.Invoke(jobArgs);
         string processId;
-        if (IServiceProvider.GetService<IAAUBackgroundJobsService>() != null)
+        if (ServiceProvider.GetService<IAAUBackgroundJobsService>() != null)
         {
-            var response = await IServiceProvider.GetRequiredService<IAAUBackgroundJobsService>().ExecuteAbpAsync(
+            var response = await ServiceProvider.GetRequiredService<IAAUBackgroundJobsService>().ExecuteAbpAsync(
             jobArgs).WaitAsync(cancellationToken).ConfigureAwait(false);
             processId = response.ProcessId;
             Logger.ExcelImportJobEnqueued(typeof(TExcelImportJobArgs).Name, processId);
